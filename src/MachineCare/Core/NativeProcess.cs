@@ -30,7 +30,6 @@ public sealed class DirectProcessTerminator : IProcessTerminator
 /// </summary>
 public sealed class ProcessCleanupException(string reason) : QueryFailureException(reason);
 
-
 internal static class NativeProcess
 {
     /// <summary>
