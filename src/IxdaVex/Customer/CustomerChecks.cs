@@ -5,16 +5,15 @@ using System.Runtime.Intrinsics.X86;
 using MachineCare.Core;
 
 namespace IxdaVex.Customer;
-using WQ = MachineCare.Core.WindowsQueries;
 
 public sealed class CustomerChecks
 {
     private readonly Func<string, CancellationToken, int, Task<JsonElement[]>> query;
     /// <summary>
-    /// When no query is supplied, it falls back to WQ(null).QueryAsync.
+    /// When no query is supplied, it falls back to WindowsQueries(null).QueryAsync.
     /// </summary>
     public CustomerChecks(Func<string, CancellationToken, int, Task<JsonElement[]>>? query = null) =>
-        this.query = query ?? new WQ(null).QueryAsync;
+        this.query = query ?? new WindowsQueries(null).QueryAsync;
 
     /// <summary>
     /// Runs the synchronous collector on the thread pool. Cancellation is checked only before the
@@ -24,7 +23,7 @@ public sealed class CustomerChecks
     /// <summary>
     /// Any element that is not a JSON object yields null instead of being read.
     /// </summary>
-    private static string? Text(JsonElement e, string key) => e.ValueKind == JsonValueKind.Object ? WQ.Text(e, key) : null;
+    private static string? Text(JsonElement e, string key) => e.ValueKind == JsonValueKind.Object ? WindowsQueries.Text(e, key) : null;
     /// <summary>
     /// NumberStyles.None rejects signs, spaces and separators, and 0 maps to null so it displays as
     /// unavailable. For example, "8192" gives "8192", while "0" and " 8" give null.
