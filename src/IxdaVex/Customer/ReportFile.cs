@@ -9,7 +9,7 @@ public sealed record Finding(string Id, string Name, string State, string Explan
 {
     public static Finding From(string id, string name, string action, Collection c) => new(id, name, c.Status switch
     {
-        CheckStatus.Collected => "확인됨", CheckStatus.Attention => "주의", CheckStatus.Cancelled => "중단됨", _ => "확인 불가"
+        CheckStatus.Available => "확인됨", CheckStatus.Warning => "주의", CheckStatus.Cancelled => "중단됨", _ => "확인 불가"
     }, c.Explanation, action, c.Evidence, c.FailureReason);
     public static Finding Unavailable(string id, string name, string reason) => new(id, name, "확인 불가", "현재 권한·장치·Windows 제공자에서 읽을 수 없었습니다. 이 항목의 실패를 PC 고장으로 판정하지 않습니다.", "Windows 기본 설정이나 장치 제조사 안내에서 해당 정보를 확인하세요. 다른 점검 결과는 계속 볼 수 있습니다.", [], reason);
 }

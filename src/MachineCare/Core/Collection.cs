@@ -1,10 +1,6 @@
 namespace MachineCare.Core;
 
-/// <summary>
-/// Available and Collected are one state, and so are Warning and Attention: the checks set the
-/// first name of each pair and the report reads the second.
-/// </summary>
-public enum CheckStatus { Collected, Available = Collected, PartiallyAvailable, Attention, Warning = Attention, Unavailable, Cancelled }
+public enum CheckStatus { Available, PartiallyAvailable, Warning, Unavailable, Cancelled }
 
 public sealed record Collection(CheckStatus Status, string Explanation, IReadOnlyList<EvidenceRow> Evidence, string? FailureReason = null);
 

@@ -30,7 +30,7 @@ internal static class NativeWindows
             new Fact("모델", string.Join(" / ", names), "", @"HKLM\HARDWARE\DESCRIPTION\System\CentralProcessor\ProcessorNameString"),
             new Fact("논리 프로세서 수 (.NET)", Environment.ProcessorCount.ToString(), "개", "Environment.ProcessorCount")
         ]));
-        return new(CheckStatus.Collected, "CPU 모델은 Windows 레지스트리에서 조회했습니다. 설치 RAM 항목과 독립적으로 수집합니다.", rows, null);
+        return new(CheckStatus.Available, "CPU 모델은 Windows 레지스트리에서 조회했습니다. 설치 RAM 항목과 독립적으로 수집합니다.", rows, null);
     }
 
     [DllImport("kernel32.dll", SetLastError = true)]
@@ -42,7 +42,7 @@ internal static class NativeWindows
         // A zero size is reported as unavailable instead of being replaced with another memory
         // figure.
         if (kb == 0) throw new MeasurementUnavailableException("설치 RAM API가 유효한 용량을 반환하지 않았습니다. 다른 메모리 값으로 대체하지 않습니다.");
-        return new(CheckStatus.Collected, "설치 RAM은 GetPhysicallyInstalledSystemMemory 실제 값입니다. OS 사용 가능 메모리와 다를 수 있습니다.",
+        return new(CheckStatus.Available, "설치 RAM은 GetPhysicallyInstalledSystemMemory 실제 값입니다. OS 사용 가능 메모리와 다를 수 있습니다.",
             [new("설치된 RAM", [
                 new("설치 메모리 원래 값", kb.ToString(), "KiB", nameof(GetPhysicallyInstalledSystemMemory)),
                 new("설치 메모리 환산", Number(kb / 1_048_576d), "GiB", "KiB / 1048576")])], null);
@@ -62,7 +62,7 @@ internal static class NativeWindows
         var uptime = TimeSpan.FromMilliseconds(GetTickCount64());
         var observedAt = DateTimeOffset.Now;
         var productName = current?.GetValue("ProductName")?.ToString();
-        return new(CheckStatus.Collected,
+        return new(CheckStatus.Available,
             "버전은 RtlGetVersion 실제 빌드입니다. 레지스트리 ProductName은 Windows 11에서도 Windows 10으로 남을 수 있습니다. 부팅 시각은 측정 시각에서 OS 가동 시간을 뺀 계산값입니다.",
             [new("Windows",
                 [new("Windows 계열 (빌드 기준)", version.Build >= 22_000 ? "Windows 11 계열" : "Windows 10 계열", "", "RtlGetVersion Build >= 22000"),
@@ -118,7 +118,7 @@ internal static class NativeWindows
         // within 0–100. Example: 16 GiB total with 4 GiB available gives 75%.
         var memoryStart = 100d * (m1.TotalPhysical - m1.AvailablePhysical) / m1.TotalPhysical;
         var memoryEnd = 100d * (m2.TotalPhysical - m2.AvailablePhysical) / m2.TotalPhysical;
-        return new(CheckStatus.Collected,
+        return new(CheckStatus.Available,
             "CPU는 실제 누적 시간 차이의 구간 평균입니다. 메모리는 시작·끝 두 번의 스냅샷입니다. 사용률은 하드웨어 건강 판정이 아닙니다. 64개 초과 논리 CPU에서는 호출 프로세서 그룹 범위일 수 있습니다.",
             [new("CPU·메모리 측정", [
                 new("CPU 구간 평균 사용률", Number(cpu), "%", "GetSystemTimes: 100 × (Δkernel + Δuser - Δidle) / (Δkernel + Δuser)"),
