@@ -61,14 +61,13 @@ internal static class NativeWindows
         using var current = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
         var uptime = TimeSpan.FromMilliseconds(GetTickCount64());
         var observedAt = DateTimeOffset.Now;
-        var productName = current?.GetValue("ProductName")?.ToString();
         return new(CheckStatus.Available,
             "버전은 RtlGetVersion 실제 빌드입니다. 레지스트리 ProductName은 Windows 11에서도 Windows 10으로 남을 수 있습니다. 부팅 시각은 측정 시각에서 OS 가동 시간을 뺀 계산값입니다.",
             [new("Windows",
                 [new("Windows 계열 (빌드 기준)", version.Build >= 22_000 ? "Windows 11 계열" : "Windows 10 계열", "", "RtlGetVersion Build >= 22000"),
                 new("버전·빌드", $"{version.Major}.{version.Minor}.{version.Build}.{current?.GetValue("UBR")}", "", "RtlGetVersion + 레지스트리 UBR"),
                 new("표시 버전", current?.GetValue("DisplayVersion")?.ToString(), "", @"CurrentVersion 레지스트리"),
-                new("ProductName 원래 값", productName, "", @"CurrentVersion 레지스트리"),
+                new("ProductName 원래 값", current?.GetValue("ProductName")?.ToString(), "", @"CurrentVersion 레지스트리"),
                 new("시스템 아키텍처", RuntimeInformation.OSArchitecture.ToString(), "", "RuntimeInformation.OSArchitecture")]),
             new("가동 시간",
                 [new("가동 시간", Number(uptime.TotalHours), "시간", nameof(GetTickCount64)),
