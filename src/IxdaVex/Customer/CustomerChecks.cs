@@ -93,7 +93,7 @@ public sealed class CustomerChecks
     {
         if (data.Length > 128 || data.Length == 0) throw new MeasurementUnavailableException("이용 가능한 저장장치 상태 정보가 없거나 응답 개수가 범위를 벗어났습니다.");
         var ids = data.Select(e => Text(e,"Id")).ToArray();
-        var any=false;var incomplete=false;var rows=new List<EvidenceRow>();
+        var warning=false;var incomplete=false;var rows=new List<EvidenceRow>();
         foreach(var e in data){
             var id=Text(e,"Id");var h=Text(e,"Health");
             // An id is ambiguous when it is blank or appears more than once in the response. For
@@ -103,19 +103,19 @@ public sealed class CustomerChecks
             // Health 1 or 2 raises a Warning only for a uniquely identified device. A device with
             // a duplicate or missing id cannot be told apart, so it only marks the result
             // incomplete.
-            any |= !duplicate && h is "1" or "2";
+            warning |= !duplicate && h is "1" or "2";
             var facts=new List<Fact>{new("장치 표시",Text(e,"Model"),"","Get-PhysicalDisk.FriendlyName"),new("Windows 건강 상태",duplicate?"확인 불가 · 장치 구분 불명확":Health(h),"","MSFT_PhysicalDisk.HealthStatus"),new("동작 상태 원래 코드",Text(e,"Operational"),"","MSFT_PhysicalDisk.OperationalStatus")};
             foreach(var (v,n,u) in new[]{("Temperature","공급자 온도","°C"),("PowerOnHours","공급자 사용 시간","시간"),("ReadErrorsUncorrected","수정되지 않은 읽기 오류","회"),("WriteErrorsUncorrected","수정되지 않은 쓰기 오류","회")}){
                 // A counter is shown only when the device id is unique, the counter object was
                 // attached and the raw text is an unsigned integer. A temperature of 0 is treated
                 // as not provided. Any uncorrected read or write error count above 0 raises a
                 // Warning.
-                var raw=Text(e,v);var ok=!duplicate&&Text(e,"CounterState")=="provided"&&ulong.TryParse(raw,System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out _);if(v=="Temperature"&&raw=="0")ok=false;facts.Add(new(n,ok?raw:null,u,"MSFT_StorageReliabilityCounter."+v));incomplete|=!ok;if(ok&&v.EndsWith("Uncorrected")&&ulong.Parse(raw!,System.Globalization.CultureInfo.InvariantCulture)>0)any=true;
+                var raw=Text(e,v);var ok=!duplicate&&Text(e,"CounterState")=="provided"&&ulong.TryParse(raw,System.Globalization.NumberStyles.None,System.Globalization.CultureInfo.InvariantCulture,out _);if(v=="Temperature"&&raw=="0")ok=false;facts.Add(new(n,ok?raw:null,u,"MSFT_StorageReliabilityCounter."+v));incomplete|=!ok;if(ok&&v.EndsWith("Uncorrected")&&ulong.Parse(raw!,System.Globalization.CultureInfo.InvariantCulture)>0)warning=true;
             }
             rows.Add(new("저장장치 "+(id??"식별 불가"),facts));
         }
         // Warning takes precedence over PartiallyAvailable, which takes precedence over Available.
-        return new(any?CheckStatus.Warning:incomplete?CheckStatus.PartiallyAvailable:CheckStatus.Available,"Windows 제공자가 반환한 상태와 계수입니다. 장치 객체에 연결된 계수만 표시합니다. 0은 공급자 기본값일 수도 있으며 수명·남은 일수·고장 원인을 계산하지 않습니다.",rows,incomplete?"일부 장치/계수는 권한·연결 방식·공급자 제한으로 확인 불가입니다.":null);
+        return new(warning?CheckStatus.Warning:incomplete?CheckStatus.PartiallyAvailable:CheckStatus.Available,"Windows 제공자가 반환한 상태와 계수입니다. 장치 객체에 연결된 계수만 표시합니다. 0은 공급자 기본값일 수도 있으며 수명·남은 일수·고장 원인을 계산하지 않습니다.",rows,incomplete?"일부 장치/계수는 권한·연결 방식·공급자 제한으로 확인 불가입니다.":null);
     }
     private async Task<Collection> GraphicsAsync(CancellationToken ct)
     {
