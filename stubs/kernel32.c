@@ -14,23 +14,30 @@ typedef struct {
     uint64_t total_phys, avail_phys, total_page_file, avail_page_file, total_virtual, avail_virtual, avail_extended_virtual;
 } MEMORYSTATUSEX;
 
-/* Reads one "Name: value kB" line of /proc/meminfo; 0 when it is missing. */
-static uint64_t meminfo_kb(const char *name)
+/* The /proc/meminfo fields that the functions below read, in kB; a missing field stays 0. */
+typedef struct { unsigned long long total, avail, swap_total, swap_free; } MEMINFO;
+
+/* Reads /proc/meminfo once, so that all fields come from one snapshot. */
+static void read_meminfo(MEMINFO *m)
 {
     char line[256];
-    unsigned long long value = 0;
-    size_t n = strlen(name);
     FILE *f = fopen("/proc/meminfo", "r");
-    if (!f) return 0;
-    while (fgets(line, sizeof line, f))
-        if (strncmp(line, name, n) == 0 && line[n] == ':') { sscanf(line + n + 1, "%llu", &value); break; }
+    memset(m, 0, sizeof *m);
+    if (!f) return;
+    while (fgets(line, sizeof line, f)) {
+        sscanf(line, "MemTotal: %llu", &m->total);
+        sscanf(line, "MemAvailable: %llu", &m->avail);
+        sscanf(line, "SwapTotal: %llu", &m->swap_total);
+        sscanf(line, "SwapFree: %llu", &m->swap_free);
+    }
     fclose(f);
-    return value;
 }
 
 int GetPhysicallyInstalledSystemMemory(uint64_t *kb)
 {
-    *kb = meminfo_kb("MemTotal");
+    MEMINFO m;
+    read_meminfo(&m);
+    *kb = m.total;
     if (*kb == 0) { errno = EIO; return 0; }
     return 1;
 }
@@ -40,14 +47,16 @@ int GetPhysicallyInstalledSystemMemory(uint64_t *kb)
 int GlobalMemoryStatusEx(MEMORYSTATUSEX *status)
 {
     if (status->length != sizeof *status) { errno = EINVAL; return 0; }
-    uint64_t total = meminfo_kb("MemTotal") * 1024, avail = meminfo_kb("MemAvailable") * 1024;
+    MEMINFO m;
+    read_meminfo(&m);
+    uint64_t total = m.total * 1024, avail = m.avail * 1024;
     if (total == 0) { errno = EIO; return 0; }
     memset(&status->load, 0, sizeof *status - sizeof status->length);
     status->total_phys = total;
     status->avail_phys = avail;
     status->load = (uint32_t)(100 * (total - avail) / total);
-    status->total_page_file = total + meminfo_kb("SwapTotal") * 1024;
-    status->avail_page_file = avail + meminfo_kb("SwapFree") * 1024;
+    status->total_page_file = total + m.swap_total * 1024;
+    status->avail_page_file = avail + m.swap_free * 1024;
     return 1;
 }
 
